@@ -79,5 +79,9 @@ public static class Assets
 
     /// <summary>Scale a 96-dpi pixel size by the control's DPI, never below 12.</summary>
     public static int Dpi(Control c, int px96 = 18)
-        => Math.Max(12, (int)Math.Round(px96 * c.DeviceDpi / 96.0));
+        => Math.Max(12, (int)Math.Round(px96 * (Type.GetType("Mono.Runtime") == null ? DeviceDpi(c) : 96) / 96.0));
+
+    // Mono's Windows Forms has no DeviceDpi and fails any method that names it (under Mono: 96 dpi).
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int DeviceDpi(Control c) => c.DeviceDpi;
 }

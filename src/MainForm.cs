@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System.Drawing;
 using System.IO.Pipes;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 
@@ -244,7 +245,7 @@ public class MainForm : Form
             // and only when following the system theme (Theme == 0).
             if (_s.Theme == 0) BeginInvoke(ApplyTheme);
         };
-        DpiChanged += (_, _) => ApplyTheme();
+        if (Type.GetType("Mono.Runtime") == null) HookDpiChanged();
 
         // Closing only hides to tray unless _reallyClose was set by tray Exit or a pipe "exit".
         // Only the real close hides the tray icon and disposes the Explorer hook.
@@ -358,6 +359,10 @@ public class MainForm : Form
         _list.Invalidate();
         _graph.Invalidate();
     }
+
+    // Mono's Windows Forms has no DpiChanged and fails any method that names it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void HookDpiChanged() => DpiChanged += (_, _) => ApplyTheme();
 
     [DllImport("user32.dll")]
     static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
@@ -833,7 +838,7 @@ public class MainForm : Form
     /// <summary>
     /// Binary units with 1024 as the base; for example, 1 610 612 736 bytes shows as "1.50 GB".
     /// </summary>
-    static string Fmt(long b)
+    internal static string Fmt(long b)
     {
         if (b >= 1_073_741_824) return $"{b / 1073741824.0:0.00} " + L.T("ГБ");
         if (b >= 1_048_576) return $"{b / 1048576.0:0.0} " + L.T("МБ");

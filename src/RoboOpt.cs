@@ -3,8 +3,8 @@ namespace RoboCopyUI;
 /// <summary>
 /// Min and Max are not used by Render.
 /// </summary>
-public record RoboOpt(string Switch, string Group, string Title, string Help,
-    OptKind Kind = OptKind.Flag, string Letters = "", string? Warn = null, int Min = 0, int Max = int.MaxValue)
+public record RoboOpt(string Switch, string Group, string Title, string Help = "",
+    OptKind Kind = OptKind.Flag, string Default = "", string? Risk = null, int Min = 0, int Max = int.MaxValue)
 {
     /// <summary>
     /// An empty result means the switch is left out. Input that does not parse or filters down to
@@ -25,11 +25,11 @@ public record RoboOpt(string Switch, string Group, string Title, string Help,
             case OptKind.DirCopyFlags:
                 // Letters are upper-cased, filtered to the allowed set and de-duplicated in order;
                 // for example, with letters "DAT", "datx d" becomes ":DAT".
-                string fl = new(value.ToUpperInvariant().Where(ch => Letters.Contains(ch)).Distinct().ToArray());
+                string fl = new(value.ToUpperInvariant().Where(ch => Default.Contains(ch)).Distinct().ToArray());
                 return fl.Length > 0 ? $"{Switch}:{fl}" : "";
             case OptKind.Text: return value.Length > 0 ? $"{Switch}:{Quote(value)}" : "";
             case OptKind.List:
-                var items = value.Split(new[] { ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var items = value.Split(new[] { ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(i => i.Trim()).Where(i => i.Length > 0).ToArray();
                 return items.Length > 0 ? $"{Switch} " + string.Join(' ', items.Select(Quote)) : "";
             default: return "";
         }
