@@ -26,17 +26,17 @@ public static class FastDelete
     /// <summary>Null, or why the path is not deleted.</summary>
     public static string? Refuse(string path)
     {
-        string full;
+        string full, root;
         try
         {
             if (string.IsNullOrWhiteSpace(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0 || !Path.IsPathFullyQualified(path))
                 return L.T("некорректный путь");
             full = Norm(path);
+            root = (Path.GetPathRoot(Path.GetFullPath(path)) ?? "").TrimEnd('\\', '/');
         }
         catch { return L.T("некорректный путь"); }
         if (full.Split('\\', '/').Any(s => s.Equals("$Recycle.Bin", StringComparison.OrdinalIgnoreCase)))
             return L.T("содержимое Корзины — это делает Проводник");
-        string root = (Path.GetPathRoot(full) ?? "").TrimEnd('\\', '/');
         if (full.Length <= root.Length || Folders(Environment.SpecialFolder.Windows, Environment.SpecialFolder.System,
                 Environment.SpecialFolder.SystemX86, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86,
                 Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolder.UserProfile, Environment.SpecialFolder.DesktopDirectory,
@@ -96,11 +96,11 @@ public static class FastDelete
             catch (Exception ex) { log(item + ": " + ex.Message); ok = false; }
         }
         onTotal?.Invoke(files.Count + links.Count);
-        void One(string p, bool dir)
+        void One(string p, bool dir, bool counted)
         {
             try
             {
-                if (!dir) onFile?.Invoke(p);
+                if (counted) onFile?.Invoke(p);
                 var a = File.GetAttributes(p);
                 if ((a & FileAttributes.ReadOnly) != 0) File.SetAttributes(p, a & ~FileAttributes.ReadOnly);
                 if (dir) Directory.Delete(p, false); else File.Delete(p);
@@ -108,9 +108,9 @@ public static class FastDelete
             catch (Exception ex) { log(p + ": " + ex.Message); ok = false; }
         }
         // A link to a folder is removed as a folder entry of its own, never recursively.
-        foreach (var l in links) { ct.ThrowIfCancellationRequested(); One(l, Directory.Exists(l)); }
-        Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, threads), CancellationToken = ct }, f => One(f, false));
-        for (int i = dirs.Count - 1; i >= 0; i--) { ct.ThrowIfCancellationRequested(); One(dirs[i], true); }
+        foreach (var l in links) { ct.ThrowIfCancellationRequested(); One(l, Directory.Exists(l), true); }
+        Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, threads), CancellationToken = ct }, f => One(f, false, true));
+        for (int i = dirs.Count - 1; i >= 0; i--) { ct.ThrowIfCancellationRequested(); One(dirs[i], true, false); }
         return ok;
     }
 }

@@ -72,8 +72,8 @@ static class Program
         // initiallyOwned is true, so only the first process holds the mutex. The field keeps it
         // referenced for the whole process lifetime.
         _mutex = new Mutex(true, "Local\\RoboCopyUI.Single" + (Instance.Length > 0 ? "." + Instance : ""), out bool first);
-        // Mono's named mutexes are per process: there a running copy is found by its pipe instead.
-        if (first && Type.GetType("Mono.Runtime") != null) first = !PipeAnswers();
+        // Mono's named mutexes are per process: there a running copy is found by handing it the request.
+        if (first && Type.GetType("Mono.Runtime") != null && (req != null || !tray) && TrySend(req ?? new JobRequest { Mode = "show" })) return;
         if (!first)
         {
             // A second launch hands its job to the running copy and exits. Without a job it asks
@@ -252,16 +252,6 @@ static class Program
         // move.
         if (r.Mode == "paste") r.ReadClipboard();
         return r;
-    }
-    static bool PipeAnswers()
-    {
-        try
-        {
-            using var cp = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
-            cp.Connect(300);
-            return true;
-        }
-        catch { return false; }
     }
     static bool TrySend(JobRequest req)
     {
