@@ -11,11 +11,19 @@ sealed class App : IDisposable
     public static readonly string Root = FindRoot();
     /// <summary>src/bin/CONFIG/net48/Program.exe, built with its binding redirects in the same configuration as the tests.</summary>
     public static string Exe => Path.Combine(Root, "src", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!), "net48", "Program.exe");
-    public readonly string Home = Temp();
+    public readonly string Home;
+    readonly bool _ownHome;
     public readonly string Instance = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
     Process? _main;
     /// <summary>What the started processes printed.</summary>
     public readonly System.Text.StringBuilder Output = new();
+
+    /// <summary>With ownHome false the program shares this process's home, and so its Mono registry.</summary>
+    public App(bool ownHome = true)
+    {
+        _ownHome = ownHome;
+        Home = ownHome ? Temp() : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    }
 
     static string FindRoot()
     {
@@ -40,7 +48,7 @@ sealed class App : IDisposable
         File.WriteAllText(SettingsFile, json);
     }
 
-    public static void Env(System.Collections.Specialized.StringDictionary env, string home)
+    static void Env(System.Collections.Specialized.StringDictionary env, string home)
     {
         env["HOME"] = home;
         env["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
@@ -55,7 +63,7 @@ sealed class App : IDisposable
     {
         var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { Exe, "--no-hooks", "--instance", Instance }.Concat(args).Select(a => "\"" + a + "\"")))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        Env(psi.EnvironmentVariables, Home);
+        if (_ownHome) Env(psi.EnvironmentVariables, Home);
         var p = Process.Start(psi)!;
         p.OutputDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };
         p.ErrorDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };
@@ -95,6 +103,6 @@ sealed class App : IDisposable
             Run("--exit").WaitForExit(10000);
             if (!_main.WaitForExit(10000)) try { _main.Kill(); } catch { }
         }
-        try { Directory.Delete(Home, true); } catch { }
+        if (_ownHome) try { Directory.Delete(Home, true); } catch { }
     }
 }
