@@ -491,6 +491,9 @@ public sealed class RoboJob
         {
             var inner = g.Select(i => Archive.Split(i).inner).ToList();
             Interlocked.Add(ref _totalFiles, inner.Count);
+            // Progress counts the archive's own bytes, as far as 7-Zip's percentage has come.
+            long size = new FileInfo(g.Key).Length, before = DoneBytes;
+            Interlocked.Add(ref _totalBytes, size);
             var stage = Path.Combine(Dest, ".rcui-" + Id.ToString("N").Substring(0, 8));
             string? pw = "";
             bool retry = false;
@@ -500,7 +503,7 @@ public sealed class RoboJob
                 Directory.CreateDirectory(stage);
                 string args = "x -y -bsp1 -bb1 " + Q(g.Key) + " -o" + Q(stage) + " -p" + Q(pw) + " "
                     + string.Join(" ", inner.Select(Q));
-                var (c, wrongPassword) = SevenZip(exe, args);
+                var (c, wrongPassword) = SevenZip(exe, args, pct => Interlocked.Exchange(ref _doneBytes, before + size * pct / 100));
                 code = c;
                 if (!wrongPassword) break;
                 try { Directory.Delete(stage, true); } catch { }
@@ -508,6 +511,7 @@ public sealed class RoboJob
                 if (pw == null) throw new OperationCanceledException();
                 retry = true;
             }
+            if (code == 0) Interlocked.Exchange(ref _doneBytes, before + size);
             if (code != 0)
             {
                 Log(L.F(L.T("7-Zip: ошибка распаковки (код {0}) — в папку назначения ничего не перенесено"), code));
@@ -540,7 +544,7 @@ public sealed class RoboJob
     }
 
     /// <summary>Runs 7-Zip; progress from its percentage lines. True in the second value on a wrong or missing password.</summary>
-    (int code, bool wrongPassword) SevenZip(string exe, string args)
+    (int code, bool wrongPassword) SevenZip(string exe, string args, Action<int> progress)
     {
         Log("7z " + Regex.Replace(args, @" -p""[^""]*""", " -p***"));
         var psi = new ProcessStartInfo(exe, args)
@@ -555,7 +559,8 @@ public sealed class RoboJob
             foreach (var part in l.Split('\r', '\b').Select(x => x.Trim()).Where(x => x.Length > 0))
             {
                 var m = Regex.Match(part, @"^(\d+)%");
-                if (m.Success) { CurrentFile = part; continue; }
+                if (m.Success) { progress(int.Parse(m.Groups[1].Value)); continue; }
+                if (part.StartsWith("- ")) CurrentFile = part.Substring(2);
                 if (part.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0) wrong = true;
                 Log(part);
             }

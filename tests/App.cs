@@ -55,6 +55,7 @@ sealed class App : IDisposable
         env["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
         env["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + Path.Combine(Root, "stubs", "7z") + ":" + Environment.GetEnvironmentVariable("PATH");
         env["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs", "bin");
+        env["ADB_STANDIN_DEVICE"] = Path.Combine(home, "phone");
         env["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(home, ".eventlog");
     }
 
