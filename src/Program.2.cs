@@ -125,15 +125,17 @@ static class Program
         catch { }
         // Helper processes set NoRelaunch, so a crash in them exits without starting a UI copy.
         if (!NoRelaunch)
-            try { Process.Start(new ProcessStartInfo(System.Windows.Forms.Application.ExecutablePath, "--tray --crashed " + b64 + " --restart " + Environment.ProcessId) { UseShellExecute = false }); } catch { }
+            try { Process.Start(new ProcessStartInfo(System.Windows.Forms.Application.ExecutablePath, Carried + "--tray --crashed " + b64 + " --restart " + Environment.ProcessId) { UseShellExecute = false }); } catch { }
         // Exit code 3 ends the process right away, even when the crash happened off the UI thread.
         Environment.Exit(3);
     }
+    // A relaunched copy keeps --no-hooks and its --instance.
+    static string Carried => (NoHooks ? "--no-hooks " : "") + (Instance.Length > 0 ? "--instance \"" + Instance + "\" " : "");
     public static void RestartSelf(bool tray)
     {
         // The new process waits up to 8 seconds for this pid to exit, so it does not meet this
         // process's mutex and forward its job back here.
-        try { Process.Start(new ProcessStartInfo(System.Windows.Forms.Application.ExecutablePath, (tray ? "--tray " : "") + "--restart " + Environment.ProcessId) { UseShellExecute = false }); } catch { }
+        try { Process.Start(new ProcessStartInfo(System.Windows.Forms.Application.ExecutablePath, Carried + (tray ? "--tray " : "") + "--restart " + Environment.ProcessId) { UseShellExecute = false }); } catch { }
     }
 
     static bool Maintenance(string[] a)

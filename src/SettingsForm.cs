@@ -232,8 +232,13 @@ public sealed class SettingsForm : Form
         L.Set(_s.Language);
         LanguageChanged?.Invoke();
         MessageBox.Show(Owner, L.T("Для смены языка программа перезапустится."), "RoboCopyUI");
-        // The new copy waits for this one's pid, so it does not hand its start back here.
-        Program.RestartSelf(false);
-        Environment.Exit(0);
+        // Once the dialog is gone (a form left to the finalizer fails Mono's exit); the new copy
+        // waits for this one's pid, so it does not hand its start back here.
+        (Owner ?? this).BeginInvoke(() =>
+        {
+            Dispose();
+            Program.RestartSelf(false);
+            Environment.Exit(0);
+        });
     }
 }
