@@ -37,6 +37,6 @@ public sealed class BootCheckResultForm : Form
         Controls.Add(bar);
         AcceptButton = ok;
         CancelButton = ok;
-        Load += (_, _) => p.Apply(this);
+        Load += (_, _) => { p.Apply(this); ActiveControl = ok; };
     }
 }

@@ -25,9 +25,9 @@ public sealed class ConflictForm : Form
                 job.DestDisplay, conflicts.Count, conflicts.Count(c => c.SourceNewer), conflicts.Count(c => c.DestTime > c.SourceTime))
         };
         var list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HeaderStyle = ColumnHeaderStyle.Nonclickable };
-        list.Columns.Add(L.T("Файл"), 360);
-        list.Columns.Add(L.T("Источник"), 220);
-        list.Columns.Add(L.T("Назначение"), 220);
+        list.Columns.Add(L.T("Файл"), 330);
+        list.Columns.Add(L.T("Источник"), 245);
+        list.Columns.Add(L.T("Назначение"), 245);
         string Side(long size, DateTime t, bool newer) => MainForm.Fmt(size) + "  " + t.ToString("yyyy-MM-dd HH:mm:ss") + (newer ? "  " + L.T("новее") : "");
         foreach (var c in conflicts.Take(ShownRows))
             list.Items.Add(new ListViewItem(new[] { c.Dest, Side(c.SourceSize, c.SourceTime, c.SourceNewer), Side(c.DestSize, c.DestTime, c.DestTime > c.SourceTime) }));

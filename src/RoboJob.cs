@@ -65,7 +65,8 @@ public sealed class RoboJob
 
     static string Name(string p) => Path.GetFileName(p.TrimEnd('\\', '/')) is { Length: > 0 } n ? n : p;
 
-    public string Title => (Delete ? L.T("Удаление: ") : L.T(Move && !Items.Any(Archive.IsInside) ? "Перемещение" : "Копирование") + ": ")
+    string? _title;
+    public string Title => _title ??= (Delete ? L.T("Удаление: ") : L.T(Move && !Items.Any(Archive.IsInside) ? "Перемещение" : "Копирование") + ": ")
         + (Items.Count > 0 ? Name(Items[0]) : "") + (Items.Count > 1 ? L.F(L.T("  ·  {0} объектов"), Items.Count) : "")
         + (Delete ? (Permanent ? L.T(" (навсегда)") : L.T(" → Корзина")) : "");
 
