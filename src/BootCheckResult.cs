@@ -26,7 +26,7 @@ public sealed class BootCheckResult
     internal static BootCheckResult Parse(string text, DateTime time)
     {
         var drive = Regex.Match(text, @"(?:\bon|\bна)\s+([A-Za-z]):");
-        var bad = Regex.Match(text, @"(\d[\d\s\u00A0,.]*)\s*(?:KB|КБ)\s+(?:in bad sectors|в повр[еёе]жд[её]нных секторах)", RegexOptions.IgnoreCase);
+        var bad = Regex.Match(text, @"(\d[\d\s\u00A0,.]*)\s*(?:KB|КБ)\s+(?:in bad sectors|в повр[её]жд[её]нных секторах)", RegexOptions.IgnoreCase);
         var ms = Regex.Match(text, @"\((\d+)\s*(?:ms|мс)\)");
         return new BootCheckResult
         {

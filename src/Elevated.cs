@@ -80,9 +80,7 @@ public static class Elevated
                     : RoboJob.Recycle(req.Items, send);
             case "robocopy":
                 {
-                    var psi = new ProcessStartInfo("robocopy.exe", req.Args)
-                    { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.Unicode };
-                    using var p = Process.Start(psi)!;
+                    using var p = RoboJob.StartRobocopy(req.Args);
                     p.ErrorDataReceived += (_, e) => { if (e.Data != null) Relay(p, send, e.Data); };
                     p.BeginErrorReadLine();
                     string? l;

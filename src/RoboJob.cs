@@ -314,12 +314,7 @@ public sealed class RoboJob
         {
             _go.Wait(Token);
             Log("robocopy " + args);
-            var psi = new ProcessStartInfo("robocopy.exe", args)
-            {
-                UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.Unicode
-            };
-            using var p = Process.Start(psi)!;
+            using var p = StartRobocopy(args);
             lock (_log) _proc = p;
             p.OutputDataReceived += (_, e) => { if (e.Data != null) _out.Enqueue(e.Data); };
             p.ErrorDataReceived += (_, e) => { if (e.Data != null) _out.Enqueue(e.Data); };
@@ -339,6 +334,13 @@ public sealed class RoboJob
             return code;
         }
     }
+
+    /// <summary>robocopy.exe by name, its output redirected (/UNICODE makes it UTF-16); also the elevated helper's.</summary>
+    internal static Process StartRobocopy(string args) => Process.Start(new ProcessStartInfo("robocopy.exe", args)
+    {
+        UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        StandardOutputEncoding = Encoding.Unicode
+    })!;
 
     int Elevate(string args)
     {
