@@ -31,7 +31,7 @@ public class ArchiveTests
         app.Start("--to", dest, Path.Combine(Zip("a"), "docs", "x.txt"));
         Assert.True(App.WaitFor(() => File.Exists(Path.Combine(dest, "x.txt"))), app.Output.ToString());
         Assert.Equal("inside", File.ReadAllText(Path.Combine(dest, "x.txt")));
-        Assert.Empty(Directory.GetDirectories(dest));
+        Assert.True(App.WaitFor(() => Directory.GetDirectories(dest).Length == 0), "the staging folder is removed");
 
         var photos = Path.Combine(App.Temp(), "photos");
         Directory.CreateDirectory(Path.Combine(photos, "2026"));
