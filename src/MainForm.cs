@@ -279,6 +279,8 @@ public class MainForm : Form
             {
                 value = false;
                 if (!IsHandleCreated) CreateHandle();
+                // Mono ticks timers only once the main form has loaded, which its OnCreateControl does.
+                if (Type.GetType("Mono.Runtime") != null) OnCreateControl();
                 InitOnce();
             }
         }
