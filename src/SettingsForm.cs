@@ -232,10 +232,13 @@ public sealed class SettingsForm : Form
         L.Set(_s.Language);
         LanguageChanged?.Invoke();
         MessageBox.Show(Owner, L.T("Для смены языка программа перезапустится."), "RoboCopyUI");
-        // Once the dialog is gone (a form left to the finalizer fails Mono's exit); the new copy
-        // waits for this one's pid, so it does not hand its start back here.
+        // Mono finalizes what is alive at exit in no order, and a form still owned then lays out its
+        // owner, whose fonts and images may be gone: so the main window is disposed too, which frees
+        // what it owns (Mono never disposes a message box's form). The new copy waits for this
+        // one's pid, so it does not hand its start back here.
         (Owner ?? this).BeginInvoke(() =>
         {
+            Owner?.Dispose();
             Dispose();
             Program.RestartSelf(false);
             Environment.Exit(0);

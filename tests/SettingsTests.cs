@@ -77,3 +77,54 @@ public class SettingsTests
         Assert.Equal(16, s.Threads);
     }
 }
+
+/// <summary>Clicks at window positions, so nothing else may put a window on top meanwhile.</summary>
+[CollectionDefinition("alone", DisableParallelization = true)]
+public class Alone { }
+
+[Collection("alone")]
+public class LanguageTests
+{
+    static string Xdotool(string args)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(30000)) { p.Kill(); Assert.Fail("xdotool " + args + " did not finish"); }
+        return output.Result.Trim();
+    }
+
+    static string Window(string name) => Xdotool("search --sync --onlyvisible --name \"" + name + "\"").Split('\n')[0];
+
+    static void Click(string window, int x, int y)
+    {
+        var at = Xdotool("getwindowgeometry --shell " + window).Split('\n').Select(l => l.Split('=')).ToDictionary(kv => kv[0], kv => int.Parse(kv[1]));
+        Xdotool($"mousemove {at["X"] + x} {at["Y"] + y} click 1");
+        Thread.Sleep(500);
+    }
+
+    [Fact]
+    public void ChoosingAnotherLanguageEndsThisCopyAndStartsOneInThatLanguage()
+    {
+        using var app = new App();
+        app.Settings("{\"Language\":\"es\"}");
+        var main = app.Start();
+        Click(Window("cola de copia"), 542, 23);     // «Ajustes»
+        var dialog = Window("Ajustes de RoboCopyUI");
+        Click(dialog, 222, 366);                     // «Idioma» opens
+        Click(dialog, 124, 405);                     // Русский
+        Click(dialog, 618, 619);                     // OK
+        Xdotool("key --window " + Window("^RoboCopyUI$") + " Return");
+        try
+        {
+            Assert.True(main.WaitForExit(15000), "the old copy did not end");
+            Assert.Equal(0, main.ExitCode);
+            var diag = Path.Combine(app.Home, "after.txt");
+            Assert.True(App.WaitFor(() => { app.Run("--diag", diag).WaitForExit(10000); return File.Exists(diag); }, 20000), "no copy answers");
+            Assert.DoesNotContain("PREVIOUS INSTANCE CRASHED", File.ReadAllText(diag));
+            // xdotool matches names in Latin-1 only, so the Russian title is read back.
+            Assert.True(App.WaitFor(() => Xdotool("search --onlyvisible --name RoboCopyUI").Split('\n')
+                .Any(w => Xdotool("getwindowname " + w).StartsWith("RoboCopyUI — очередь копирования")), 20000));
+        }
+        finally { app.Run("--exit").WaitForExit(20000); }
+    }
+}
