@@ -289,7 +289,7 @@ public sealed class ExplorerHook : IDisposable
                         try
                         {
                             // Only when the file list has focus (not e.g. the address bar) — otherwise the key goes back to Explorer
-                            if (kindD != WinKind.Desktop && !FocusIsFileList(fgD)) { ReinjectKey(0x2E, permanent); return; }
+                            if (!FocusIsFileList(fgD)) { ReinjectKey(0x2E, permanent); return; }
                             var items = kindD == WinKind.Desktop ? DesktopSelection(cur) : ExplorerSelection(fgD);
                             // Delete inside the Recycle Bin → Explorer
                             if (items.Any(p => p.Contains("$Recycle.Bin", StringComparison.OrdinalIgnoreCase)))
@@ -321,7 +321,7 @@ public sealed class ExplorerHook : IDisposable
                         {
                             // UIA is slow for a low-level hook, so the checks run here and the key is re-sent when
                             // the focus is not in the file list or the clipboard holds no files.
-                            if (kind != WinKind.Desktop && !FocusIsFileList(fg) || !ClipboardHasFiles())
+                            if (!FocusIsFileList(fg) || !ClipboardHasFiles())
                             { ReinjectCtrlV(); return; }
                             string? dest = kind == WinKind.Desktop ? DesktopPath() : ResolveDest(fg);
                             Dbg("Ctrl+V dest=" + dest);
@@ -686,7 +686,7 @@ public sealed class ExplorerHook : IDisposable
     }
     private nint MsCallbackCore(int code, nint wParam, nint lParam)
     {
-        if (code >= 0 && _s.HookDragDrop)
+        if (code >= 0 && (_s.HookDragDrop || _s.HookPaste))
         {
             var ms = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
             if (ms.dwExtraInfo == MAGIC) return CallNextHookEx(_msHook, code, wParam, lParam);   // our own input — pass it
@@ -738,7 +738,7 @@ public sealed class ExplorerHook : IDisposable
                 }
             }
 
-            switch ((int)wParam)
+            if (_s.HookDragDrop) switch ((int)wParam)
             {
                 case WM_LBUTTONDOWN:
                     _down = true; _dragging = false; _dragItems = null; _dragFromArc = false; _downPt = ms.pt;
@@ -796,7 +796,7 @@ public sealed class ExplorerHook : IDisposable
                         // file-system destination").
                         string? cached = "?";
                         if (tk == WinKind.Explorer)
-                            lock (_hoverLock) _hoverRes.TryGetValue(target, out cached);
+                            lock (_hoverLock) if (_hoverRes.TryGetValue(target, out var hover)) cached = hover;
                         // Archive items dragged to a phone: leave it to Explorer.
                         if (_dragFromArc && cached is { } cp && cp.StartsWith("adb://", StringComparison.OrdinalIgnoreCase)) cached = null;
                         // Destination is not a file-system folder → Explorer's native drop.

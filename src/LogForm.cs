@@ -100,11 +100,15 @@ namespace RoboCopyUI {
       // Only the text length is compared, so a change that keeps the length the same is not shown
       // until the length next differs.
       if (txt.Length == _shown) return;
+      // The view is at the end when the last character lies within the client area. Windows
+      // gives positions within the view, so the first character lies the scroll offset above it;
+      // Mono adds the offset instead: either way that distance is the offset.
+      int top = _box.GetPositionFromCharIndex (0).Y;
+      bool atEnd = _box.GetPositionFromCharIndex (Math.Max (0, _box.TextLength - 1)).Y - top - Math.Abs (top) < _box.ClientSize.Height;
+      // Assigning Text returns the view to the start, so while the user is scrolled up the text
+      // waits for the end to come back into view; a forced redraw (_shown = -1) still happens.
+      if (!atEnd && _shown >= 0) return;
       _shown = txt.Length;
-      // Checked before the text is replaced, because assigning Text moves the caret to the start.
-      // The slack of 2 allows for a trailing line break, so a caret just before the final newline
-      // still counts as at the end.
-      bool atEnd = _box.SelectionStart >= _box.TextLength - 2;
       _box.Text = txt;
       if (atEnd) { _box.SelectionStart = _box.TextLength; _box.ScrollToCaret (); }
     }

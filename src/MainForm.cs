@@ -169,7 +169,8 @@ public class MainForm : Form
         DragEnter += (_, e) =>
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
-                e.Effect = (e.KeyState & 8) != 0 ? DragDropEffects.Move : DragDropEffects.Copy;
+                // Shift (4) moves and Ctrl (8) copies, as in Explorer; Ctrl wins when both are held.
+                e.Effect = (e.KeyState & 12) == 4 ? DragDropEffects.Move : DragDropEffects.Copy;
         };
         DragDrop += (_, e) =>
         {
@@ -316,7 +317,7 @@ public class MainForm : Form
 
     void OpenSettings()
     {
-        var dlg = new SettingsForm(_s, _p) { Icon = Icon };
+        using var dlg = new SettingsForm(_s, _p) { Icon = Icon };
         dlg.LanguageChanged += Relabel;
         bool anyOld = _s.AutoStart, adminOld = _s.AdminNoPrompt;
         dlg.ShowDialog(this);

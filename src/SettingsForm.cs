@@ -235,10 +235,12 @@ public sealed class SettingsForm : Form
         // Mono finalizes what is alive at exit in no order, and a form still owned then lays out its
         // owner, whose fonts and images may be gone: so the main window is disposed too, which frees
         // what it owns (Mono never disposes a message box's form). The new copy waits for this
-        // one's pid, so it does not hand its start back here.
-        (Owner ?? this).BeginInvoke(() =>
+        // one's pid, so it does not hand its start back here. The owner is kept, because the dialog
+        // is disposed, and so loses it, before this runs.
+        var owner = Owner;
+        (owner ?? this).BeginInvoke(() =>
         {
-            Owner?.Dispose();
+            owner?.Dispose();
             Dispose();
             Program.RestartSelf(false);
             Environment.Exit(0);

@@ -143,4 +143,18 @@ public class CopyTests
         Assert.Contains("удалено недокопированных файлов: 1", job.LogText);
         Assert.Contains("Отменено пользователем", job.LogText);
     }
+
+    [Fact]
+    public void FilesDroppedOnTheWindowAreCopiedWithCtrlAndMovedWithShift()
+    {
+        using var main = new MainForm();
+        DragDropEffects Enter(int keys)
+        {
+            var e = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { "/tmp/a.txt" }), keys, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
+            typeof(Control).GetMethod("OnDragEnter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(main, new object[] { e });
+            return e.Effect;
+        }
+        Assert.Equal(DragDropEffects.Copy, Enter(1 | 8));       // left button and Ctrl
+        Assert.Equal(DragDropEffects.Move, Enter(1 | 4));       // left button and Shift
+    }
 }
