@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace RoboCopyUI.Tests;
 
-[Collection("path")]
+[Collection("process")]
 public class ArchiveTests
 {
     static readonly string SevenZipDir = Path.Combine(App.Root, "stubs", "7z");

@@ -3,6 +3,7 @@ using Microsoft.Win32;
 
 namespace RoboCopyUI.Tests;
 
+[Collection("process")]
 public class BootCheckTests
 {
     const string BadSectors = "Checking file system on C:\r\nThe type of the file system is NTFS.\r\n\r\nStage 4: Looking for bad clusters in user file data ...\r\n" +

@@ -1,7 +1,7 @@
 namespace RoboCopyUI.Tests;
 
 /// <summary>RoboJob run in this process; robocopy.exe is the stand-in on PATH (or a script standing in its place).</summary>
-[Collection("path")]
+[Collection("process")]
 public class CopyTests
 {
     static CopyTests() => Environment.SetEnvironmentVariable("PATH", Path.Combine(App.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));

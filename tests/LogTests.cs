@@ -2,6 +2,7 @@ using System.Reflection;
 
 namespace RoboCopyUI.Tests;
 
+[Collection("process")]
 public class LogTests
 {
     static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));

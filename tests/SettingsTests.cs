@@ -2,6 +2,7 @@ using Microsoft.Win32;
 
 namespace RoboCopyUI.Tests;
 
+[Collection("process")]
 public class SettingsTests
 {
     [Fact]
@@ -77,6 +78,10 @@ public class SettingsTests
         Assert.Equal(16, s.Threads);
     }
 }
+
+/// <summary>Change this process's environment or make windows in it, so one at a time: libgdiplus is not safe to lay out text on two threads at once.</summary>
+[CollectionDefinition("process")]
+public class InProcess { }
 
 /// <summary>Clicks at window positions, so nothing else may put a window on top meanwhile.</summary>
 [CollectionDefinition("alone", DisableParallelization = true)]
