@@ -97,6 +97,9 @@ sealed class App : IDisposable
         return condition();
     }
 
+    /// <summary>A copy's file is seen before its bytes are written, so tests wait for the content.</summary>
+    public static bool Holds(string path, string text) => File.Exists(path) && File.ReadAllText(path) == text;
+
     public void Dispose()
     {
         if (_main is { HasExited: false })

@@ -29,8 +29,7 @@ public class ArchiveTests
         Directory.CreateDirectory(Path.Combine(app.Home, "phone", "sdcard", "Download"));
         var dest = App.Temp();
         app.Start("--to", dest, Path.Combine(Zip("a"), "docs", "x.txt"));
-        Assert.True(App.WaitFor(() => File.Exists(Path.Combine(dest, "x.txt"))), app.Output.ToString());
-        Assert.Equal("inside", File.ReadAllText(Path.Combine(dest, "x.txt")));
+        Assert.True(App.WaitFor(() => App.Holds(Path.Combine(dest, "x.txt"), "inside")), app.Output.ToString());
         Assert.True(App.WaitFor(() => Directory.GetDirectories(dest).Length == 0), "the staging folder is removed");
 
         var photos = Path.Combine(App.Temp(), "photos");
@@ -39,8 +38,7 @@ public class ArchiveTests
         File.WriteAllText(Path.Combine(photos, "2026", "b.jpg"), "b");
         app.Run("--to", "adb://STANDIN01/sdcard/Download?Phone", photos).WaitForExit(20000);
         var pushed = Path.Combine(app.Home, "phone", "sdcard", "Download", "photos");
-        Assert.True(App.WaitFor(() => File.Exists(Path.Combine(pushed, "2026", "b.jpg")) && File.Exists(Path.Combine(pushed, "a.jpg"))), app.Output.ToString());
-        Assert.Equal("b", File.ReadAllText(Path.Combine(pushed, "2026", "b.jpg")));
+        Assert.True(App.WaitFor(() => App.Holds(Path.Combine(pushed, "2026", "b.jpg"), "b") && App.Holds(Path.Combine(pushed, "a.jpg"), "a")), app.Output.ToString());
         app.Exit();
     }
 

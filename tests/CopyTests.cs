@@ -39,11 +39,8 @@ public class CopyTests
         Write(Path.Combine(src, "one.txt"), "one", DateTime.Now);
         Write(Path.Combine(src, "two.txt"), "two", DateTime.Now);
         app.Start("--to", dest, Path.Combine(src, "folder"), Path.Combine(src, "one.txt"), Path.Combine(src, "two.txt"));
-        Assert.True(App.WaitFor(() => File.Exists(Path.Combine(dest, "two.txt")) && File.Exists(Path.Combine(dest, "one.txt"))
-            && File.Exists(Path.Combine(dest, "folder", "sub", "deep.txt"))), app.Output.ToString());
-        Assert.Equal("deep", File.ReadAllText(Path.Combine(dest, "folder", "sub", "deep.txt")));
-        Assert.Equal("one", File.ReadAllText(Path.Combine(dest, "one.txt")));
-        Assert.Equal("two", File.ReadAllText(Path.Combine(dest, "two.txt")));
+        Assert.True(App.WaitFor(() => App.Holds(Path.Combine(dest, "two.txt"), "two") && App.Holds(Path.Combine(dest, "one.txt"), "one")
+            && App.Holds(Path.Combine(dest, "folder", "sub", "deep.txt"), "deep")), app.Output.ToString());
         app.Exit();
     }
 
