@@ -78,7 +78,7 @@ sealed class App : IDisposable
     {
         _main = Run(args);
         var probe = Path.Combine(Home, "diag.txt");
-        Assert.True(WaitFor(() => { Run("--diag", probe).WaitForExit(10000); return File.Exists(probe) || _main.HasExited; }), "the window did not start");
+        Assert.True(WaitFor(() => { Run("--diag", probe).WaitForExit(10000); return File.Exists(probe) || _main.HasExited; }), "the window did not start: " + Output);
         Assert.False(_main.HasExited, "the program ended at start: " + Output);
         return _main;
     }

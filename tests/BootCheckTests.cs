@@ -55,10 +55,8 @@ public class BootCheckTests
         using var app = new App();
         using var p = app.Run("--check-at-boot", "/");
         // The message box carries the dialog's title; Enter closes it.
-        var find = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name \"/:\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        if (!find.WaitForExit(30000)) { find.Kill(); p.Kill(); Assert.Fail("no message box"); }
-        var window = find.StandardOutput.ReadToEnd().Trim().Split('\n')[0];
-        Assert.NotEmpty(window);
+        var window = LanguageTests.Window("/:");
+        if (window == "") { p.Kill(); Assert.Fail("no message box"); }
         Assert.False(p.HasExited);
         Process.Start("xdotool", "key --window " + window + " Return")!.WaitForExit();
         Assert.True(p.WaitForExit(20000));

@@ -98,7 +98,14 @@ public class LanguageTests
         return output.Result.Trim();
     }
 
-    static string Window(string name) => Xdotool("search --sync --onlyvisible --name \"" + name + "\"").Split('\n')[0];
+    /// <summary>The first window of that name, or "" after 30 s. A search ends empty when another window goes away
+    /// meanwhile, so it is repeated.</summary>
+    internal static string Window(string name)
+    {
+        var window = "";
+        App.WaitFor(() => (window = Xdotool("search --onlyvisible --name \"" + name + "\"").Split('\n')[0]) != "", 30000);
+        return window;
+    }
 
     static void Click(string window, int x, int y)
     {
