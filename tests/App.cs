@@ -15,8 +15,15 @@ sealed class App : IDisposable
     readonly bool _ownHome;
     public readonly string Instance = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
     Process? _main;
-    /// <summary>What the started processes printed.</summary>
-    public readonly System.Text.StringBuilder Output = new();
+    /// <summary>What the started processes printed. Their lines arrive on other threads, so it is written and read under a lock.</summary>
+    public readonly Printed Output = new();
+
+    public sealed class Printed
+    {
+        readonly System.Text.StringBuilder _text = new();
+        public void Add(string? line) { lock (_text) _text.AppendLine(line); }
+        public override string ToString() { lock (_text) return _text.ToString(); }
+    }
 
     /// <summary>With ownHome false the program shares this process's home, and so its Mono registry.</summary>
     public App(bool ownHome = true)
@@ -66,8 +73,8 @@ sealed class App : IDisposable
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         if (_ownHome) Env(psi.EnvironmentVariables, Home);
         var p = Process.Start(psi)!;
-        p.OutputDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };
-        p.ErrorDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };
+        p.OutputDataReceived += (_, e) => Output.Add(e.Data);
+        p.ErrorDataReceived += (_, e) => Output.Add(e.Data);
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         return p;
