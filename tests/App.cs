@@ -104,6 +104,24 @@ sealed class App : IDisposable
         return condition();
     }
 
+    /// <summary>Runs xdotool on the test display and returns what it printed.</summary>
+    public static string Xdotool(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(30000)) { p.Kill(); Assert.Fail("xdotool " + args + " did not finish"); }
+        return output.Result.Trim();
+    }
+
+    /// <summary>The first window of that name, or "" after 30 s. A search ends empty when another window goes away
+    /// meanwhile, so it is repeated.</summary>
+    public static string Window(string name)
+    {
+        var window = "";
+        WaitFor(() => (window = Xdotool("search --onlyvisible --name \"" + name + "\"").Split('\n')[0]) != "", 30000);
+        return window;
+    }
+
     /// <summary>A copy's file is seen before its bytes are written, so tests wait for the content.</summary>
     public static bool Holds(string path, string text) => File.Exists(path) && File.ReadAllText(path) == text;
 

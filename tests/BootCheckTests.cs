@@ -55,10 +55,10 @@ public class BootCheckTests
         using var app = new App();
         using var p = app.Run("--check-at-boot", "/");
         // The message box carries the dialog's title; Enter closes it.
-        var window = LanguageTests.Window("/:");
+        var window = App.Window("/:");
         if (window == "") { p.Kill(); Assert.Fail("no message box"); }
         Assert.False(p.HasExited);
-        Process.Start("xdotool", "key --window " + window + " Return")!.WaitForExit();
+        App.Xdotool("key --window " + window + " Return");
         Assert.True(p.WaitForExit(20000));
         Assert.Equal(0, p.ExitCode);
     }

@@ -90,27 +90,10 @@ public class Alone { }
 [Collection("alone")]
 public class LanguageTests
 {
-    static string Xdotool(string args)
-    {
-        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = p.StandardOutput.ReadToEndAsync();
-        if (!p.WaitForExit(30000)) { p.Kill(); Assert.Fail("xdotool " + args + " did not finish"); }
-        return output.Result.Trim();
-    }
-
-    /// <summary>The first window of that name, or "" after 30 s. A search ends empty when another window goes away
-    /// meanwhile, so it is repeated.</summary>
-    internal static string Window(string name)
-    {
-        var window = "";
-        App.WaitFor(() => (window = Xdotool("search --onlyvisible --name \"" + name + "\"").Split('\n')[0]) != "", 30000);
-        return window;
-    }
-
     static void Click(string window, int x, int y)
     {
-        var at = Xdotool("getwindowgeometry --shell " + window).Split('\n').Select(l => l.Split('=')).ToDictionary(kv => kv[0], kv => int.Parse(kv[1]));
-        Xdotool($"mousemove {at["X"] + x} {at["Y"] + y} click 1");
+        var at = App.Xdotool("getwindowgeometry --shell " + window).Split('\n').Select(l => l.Split('=')).ToDictionary(kv => kv[0], kv => int.Parse(kv[1]));
+        App.Xdotool($"mousemove {at["X"] + x} {at["Y"] + y} click 1");
         Thread.Sleep(500);
     }
 
@@ -120,12 +103,12 @@ public class LanguageTests
         using var app = new App();
         app.Settings("{\"Language\":\"es\"}");
         var main = app.Start();
-        Click(Window("cola de copia"), 542, 23);     // «Ajustes»
-        var dialog = Window("Ajustes de RoboCopyUI");
+        Click(App.Window("cola de copia"), 542, 23);     // «Ajustes»
+        var dialog = App.Window("Ajustes de RoboCopyUI");
         Click(dialog, 222, 366);                     // «Idioma» opens
         Click(dialog, 124, 405);                     // Русский
         Click(dialog, 618, 619);                     // OK
-        Xdotool("key --window " + Window("^RoboCopyUI$") + " Return");
+        App.Xdotool("key --window " + App.Window("^RoboCopyUI$") + " Return");
         try
         {
             Assert.True(main.WaitForExit(15000), "the old copy did not end");
@@ -134,8 +117,8 @@ public class LanguageTests
             Assert.True(App.WaitFor(() => { app.Run("--diag", diag).WaitForExit(10000); return File.Exists(diag); }, 20000), "no copy answers");
             Assert.DoesNotContain("PREVIOUS INSTANCE CRASHED", File.ReadAllText(diag));
             // xdotool matches names in Latin-1 only, so the Russian title is read back.
-            Assert.True(App.WaitFor(() => Xdotool("search --onlyvisible --name RoboCopyUI").Split('\n')
-                .Any(w => Xdotool("getwindowname " + w).StartsWith("RoboCopyUI — очередь копирования")), 20000));
+            Assert.True(App.WaitFor(() => App.Xdotool("search --onlyvisible --name RoboCopyUI").Split('\n')
+                .Any(w => App.Xdotool("getwindowname " + w).StartsWith("RoboCopyUI — очередь копирования")), 20000));
         }
         finally { app.Run("--exit").WaitForExit(20000); }
     }
