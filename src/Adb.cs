@@ -192,7 +192,7 @@ public static class Adb
             {
                 var serial = SerialFromParsingPath(mtp.DeviceParsingPath ?? "");
                 var dev = Devices(exe);
-                if (serial == null || !dev.Any(d => d.Item1.Equals(serial, StringComparison.OrdinalIgnoreCase)))
+                if (serial == null || !dev.Any(d => d.serial.Equals(serial, StringComparison.OrdinalIgnoreCase)))
                 {
                     // PnP serial unavailable: fall back to the only online adb device
                     var online = dev.Where(d => d.state == "device").ToList();
@@ -201,7 +201,7 @@ public static class Adb
                     if (serial == null && online.Count == 1) { serial = online[0].serial; log?.Invoke("adb: serial not resolvable via PnP, using the only online device " + serial); }
                     else { log?.Invoke($"adb: no adb device for '{mtp.DeviceName}' (pnp serial={serial ?? "?"}, online={online.Count})"); return null; }
                 }
-                else if (dev.First(d => d.Item1.Equals(serial, StringComparison.OrdinalIgnoreCase)).state != "device") { log?.Invoke("adb: device " + serial + " is not online (unauthorized/offline)"); return null; }
+                else if (dev.First(d => d.serial.Equals(serial, StringComparison.OrdinalIgnoreCase)).state != "device") { log?.Invoke("adb: device " + serial + " is not online (unauthorized/offline)"); return null; }
                 var volRoot = VolumeRoot(exe, serial, mtp, log);
                 if (volRoot == null) return null;
                 t = new AdbTarget(serial, volRoot, mtp.DeviceName + "\\" + mtp.StorageName);

@@ -47,7 +47,7 @@ public sealed class ExplorerHook : IDisposable
     private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
     [DllImport("user32.dll")] private static extern nint GetWindow(nint h, uint cmd);
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] private static extern nint GetWindowLongPtr(nint h, int idx);
-    [DllImport("user32.dll", EntryPoint = "GetWindowRect")] private static extern bool GetWindowRectR(nint h, out RECT rc);
+    [DllImport("user32.dll")] private static extern bool GetWindowRect(nint h, out RECT rc);
 
     [DllImport("user32.dll", SetLastError = true)] private static extern nint SetWindowsHookEx(int id, LowLevelProc proc, nint hMod, uint tid);
     [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hhk);
@@ -241,9 +241,9 @@ public sealed class ExplorerHook : IDisposable
             {
                 // The generic and the left/right virtual-key codes are handled for each modifier,
                 // because low-level hooks report the side-specific codes.
-                case 0x10: case 0xA0: case 0xA1: _shift = down; break;
-                case 0x11: case 0xA2: case 0xA3: _ctrl = down; break;
-                case 0x12: case 0xA4: case 0xA5: _alt = down; break;
+                case VK_SHIFT: case 0xA0: case 0xA1: _shift = down; break;
+                case VK_CONTROL: case 0xA2: case 0xA3: _ctrl = down; break;
+                case VK_MENU: case 0xA4: case 0xA5: _alt = down; break;
             }
             // Key-ups and input marked with MAGIC pass through untouched, after the modifier state
             // above has been updated. Re-injected Ctrl+V, Delete and Esc must reach Explorer and
@@ -784,7 +784,7 @@ public sealed class ExplorerHook : IDisposable
                     break;
                 case WM_LBUTTONUP:
                     // Everything slow (UIA, file operations) runs outside the hook; here only the decision is made.
-                    long _t0 = System.Diagnostics.Stopwatch.GetTimestamp();
+                    long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
                     bool was = _dragging; _down = false; _dragging = false;
                     if (was && _dragItems is { Count: > 0 })
                     {
@@ -820,7 +820,7 @@ public sealed class ExplorerHook : IDisposable
                                 CancelOleDrag();                          // abort Explorer's drag&drop
                                 var items = _dragItems; var src = _srcFolder;    // local copy for the lambda
                                 var ptU = ms.pt;
-                                Dbg($"drop intercepted: {items.Count} items, hook {System.Diagnostics.Stopwatch.GetElapsedTime(_t0).TotalMilliseconds:0} ms");
+                                Dbg($"drop intercepted: {items.Count} items, hook {System.Diagnostics.Stopwatch.GetElapsedTime(t0).TotalMilliseconds:0} ms");
                                 ThreadPool.QueueUserWorkItem(_ =>
                                     FinishDrop(items, src, target, tk, sameWindow, ptU, copyKey, moveKey));
                                 _dragItems = null;
@@ -847,7 +847,7 @@ public sealed class ExplorerHook : IDisposable
             var c = ClassName(under);
             if (c == "SysDragImage" || c == "DragImageWindow") continue;
             if ((GetWindowLongPtr(under, -20 /*GWL_EXSTYLE*/) & 0x20 /*WS_EX_TRANSPARENT*/) != 0) continue;
-            if (!IsWindowVisible(under) || !GetWindowRectR(under, out var rc)) continue;
+            if (!IsWindowVisible(under) || !GetWindowRect(under, out var rc)) continue;
             if (pt.x < rc.Left || pt.x >= rc.Right || pt.y < rc.Top || pt.y >= rc.Bottom) continue;
             if (c == "WinRarDragImage") continue;
             return under;
@@ -889,27 +889,27 @@ public sealed class ExplorerHook : IDisposable
             if (!onItem) return;                               // empty space is not interesting
             List<string> items;
             // A folder that is not in the file system: accept it only when all selected items are inside an archive (7-Zip).
-            string? base_;
+            string? folder;
             if (kind == WinKind.Desktop)
-            { base_ = DesktopPath(); items = DesktopSelection(pt); }
+            { folder = DesktopPath(); items = DesktopSelection(pt); }
             else
             {
-                base_ = ExplorerFolder(wnd);
-                if (base_ == null)
+                folder = ExplorerFolder(wnd);
+                if (folder == null)
                 {
                     // A non-file-system folder is accepted only in Explorer with 7-Zip available,
                     // and only when every selected item lies inside an archive.
                     if (kind != WinKind.Explorer || !Have7z.Value) return;
                     items = ExplorerSelection(wnd, allowArchive: true);
                     if (items.Count == 0 || !items.All(Archive.IsInside)) return;
-                    base_ = Path.GetDirectoryName(items[0])!;
+                    folder = Path.GetDirectoryName(items[0])!;
                 }
                 else
                     items = ExplorerSelection(wnd);
             }
-            Dbg($"capture: folder={base_} items={items.Count}");
+            Dbg($"capture: folder={folder} items={items.Count}");
             if (items.Count == 0) return;
-            _srcFolder = base_;
+            _srcFolder = folder;
             _dragFromArc = items.Any(Archive.IsInside);
             _dragItems = items;
         }
@@ -1112,14 +1112,14 @@ public sealed class ExplorerHook : IDisposable
                 idx = tabs.FindIndex(t => t.path == pick || (pick == "::virtual" && t.path.Length == 0));
                 if (idx < 0) return null;
             }
-            string ssf = tabs[idx].path;
+            string tabPath = tabs[idx].path;
             // Only an existing directory counts as a file-system destination. Otherwise the tab
             // may be a phone folder (mtp is set) or a virtual folder (both null).
-            if (ssf.Length > 0 && Directory.Exists(ssf)) return ssf;
+            if (tabPath.Length > 0 && Directory.Exists(tabPath)) return tabPath;
             mtp = folders[idx] != null ? MtpOf(folders[idx]) : null;
             Dbg(mtp != null
                 ? $"ExplorerFolder({hwnd}) active tab is a portable-device folder: {mtp.Display} (capacity {mtp.StorageCapacity})"
-                : $"ExplorerFolder({hwnd}) active tab '{ssf}' is not a file-system folder (virtual) → Explorer handles it");
+                : $"ExplorerFolder({hwnd}) active tab '{tabPath}' is not a file-system folder (virtual) → Explorer handles it");
             return null;
         }
         catch (Exception ex) { Dbg("ExplorerFolder err " + ex.Message); return null; }

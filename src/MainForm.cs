@@ -181,7 +181,7 @@ public class MainForm : Form
             _coalesce.Stop(); _coalesce.Start();
         };
 
-        _ui.Tick += (_, _) => Refresh_();
+        _ui.Tick += (_, _) => RefreshView();
         _coalesce.Tick += (_, _) => { _coalesce.Stop(); FlushIncoming(); };
 
         HandleCreated += (_, _) =>
@@ -358,7 +358,7 @@ public class MainForm : Form
         _list.Relabel();
         if (Busy == null && _jobs.Count == 0)
             _status.Text = L.T("Перетащи файлы/папки в окно, Ctrl+V или drag&drop в Проводнике, или контекстное меню.");
-        Refresh_();
+        RefreshView();
         _list.Invalidate();
         _graph.Invalidate();
     }
@@ -716,7 +716,7 @@ public class MainForm : Form
                     next.Title, next.State == JobState.Done ? ToolTipIcon.Info : ToolTipIcon.Warning);
         }
         if (ran.Count == 0) return;
-        Refresh_();
+        RefreshView();
 
         // The window is hidden automatically only when both lanes are idle, nothing is queued, and
         // every job this lane ran finished Done or Cancelled. Any failure keeps the window up.
@@ -746,7 +746,7 @@ public class MainForm : Form
     /// Runs every 200 ms: polls both active jobs, then rebuilds the list cells, status text,
     /// progress bar and speed graph.
     /// </summary>
-    void Refresh_()
+    void RefreshView()
     {
         _active?.Poll();
         _activeDel?.Poll();
